@@ -1,6 +1,7 @@
 /*
  * Describes both ends of a line-based JSON control channel. A caller picks the installation folder
- * with ResolveFolder, and V2pnControlEndpoint.For turns it into a pipe name through Key. A
+ * with ResolveFolder, and V2pnControlEndpoint.For turns it into a pipe name through Key (off
+ * Windows, a socket path in the temp folder). A
  * V2pnControlRequest is sent as one compact line, and each reply line passes through
  * V2pnControlAnswer.Parse, which checks its version before anything else. The result becomes an
  * exit code through ExitCode, and ToJson can write it out again with the Indented options. Every
@@ -40,7 +41,7 @@ public static class V2pnControlProtocol
     public static readonly string[] RevertibleCommands = ["connect", "disconnect", "use", "mode", "route"];
 
     /// <summary>Route argument ↔ the tunnel profile it selects.</summary>
-    public static readonly (string Member, string Tunnel)[] Routes =
+    public static readonly (string Wire, string Tunnel)[] Routes =
     [
         ("ru-direct", "v2pn-ru-direct"), ("blocked-only", "v2pn-blocked-only"), ("all", "v2pn-all")
     ];
@@ -306,10 +307,12 @@ public static class V2pnControlAddress
 public sealed record V2pnControlEndpoint(string? PipeName, string? SocketPath)
 {
     /// <summary>
-    /// Always yields a pipe name with no socket path.
+    /// On Windows the pipe name with no socket path; elsewhere no pipe name and a socket of the
+    /// same name in the temp folder.
     /// </summary>
-    public static V2pnControlEndpoint For(string programFolder) =>
-        new(V2pnControlAddress.PipeName(programFolder), null);
+    public static V2pnControlEndpoint For(string programFolder) => OperatingSystem.IsWindows()
+        ? new(V2pnControlAddress.PipeName(programFolder), null)
+        : new(null, Path.Combine(Path.GetTempPath(), V2pnControlAddress.PipeName(programFolder) + ".sock"));
 
     public override string ToString()
     {
@@ -323,12 +326,14 @@ public sealed record V2pnControlEndpoint(string? PipeName, string? SocketPath)
 internal static class V2pnControlUnix
 {
     /// <summary>
-    /// Whether the socket's peer runs as this user. Not checked yet, so always <c>false</c>.
+    /// Whether the socket's peer runs as this user: the uid in its SO_PEERCRED credentials
+    /// (pid, uid, gid) is this process's effective uid.
     /// </summary>
     internal static bool IsOwnPeer(Socket socket)
     {
         var mine = V2pnControlAddress.EffectiveUid();
-
-        return false;
+        var credentials = new byte[12];
+        socket.GetRawSocketOption(1, 17, credentials);
+        return BitConverter.ToUInt32(credentials, 4) == mine;
     }
 }

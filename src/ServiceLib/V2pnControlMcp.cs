@@ -444,7 +444,7 @@ public sealed class V2pnControlMcp
                 var route = V2pnControlJson.String(arguments["route"]);
                 // The accepted names come from V2pnControlProtocol.Routes, so a route added there
                 // is accepted here without changing this method.
-                if (!V2pnControlProtocol.Routes.Any(r => r.Name == route))
+                if (!V2pnControlProtocol.Routes.Any(r => r.Wire == route))
                 {
                     error = "route must be ru-direct, blocked-only or all.";
                     return null;

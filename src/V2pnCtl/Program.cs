@@ -122,7 +122,7 @@ internal static class Program
     private static V2pnControlText SystemLanguage() =>
         V2pnControlCli.Language(
             Environment.GetEnvironmentVariable("V2PN_LANG"),
-            true,
+            OperatingSystem.IsWindows(),
             WindowsUiLanguage(),
             Environment.GetEnvironmentVariable("LC_ALL"),
             Environment.GetEnvironmentVariable("LC_MESSAGES"),
