@@ -100,10 +100,10 @@ internal static class Program
         switch (command)
         {
             case "connect":
-                if (Find(before.Server) is null)
+                if (Find(before.Server) is not { } chosen)
                     return V2pnControlAnswer.Failure(id, "no_server", "Choose a server first.");
                 s_state = before with { Connected = true };
-                message = $"Connected to {Text(Find(before.Server)!["name"])}.";
+                message = $"Connected to {Text(chosen["name"])}.";
                 break;
             case "disconnect":
                 if (V2pnControlJson.Bool(s_settings["killSwitch"]) == true && V2pnControlJson.Bool(args["confirm"]) != true)

@@ -2,6 +2,7 @@
  * The rules of the control channel's ends: answers, requests, exit codes, addresses, the line
  * reader, and the MCP server's handling of one message.
  */
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using ServiceLib;
@@ -76,6 +77,34 @@ public class ChannelTests
             Assert.Equal(folder, V2pnControlAddress.ResolveFolder("", folder));
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task LinkReportsAChannelClosedWithoutAnAnswer()
+    {
+        var folder = Directory.CreateTempSubdirectory("v2pnctl-").FullName;
+        var endpoint = V2pnControlEndpoint.For(folder);
+        try
+        {
+            using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            listener.Bind(new UnixDomainSocketEndPoint(endpoint.SocketPath!));
+            listener.Listen();
+            var server = Task.Run(async () =>
+            {
+                using var client = await listener.AcceptAsync();
+                await client.ReceiveAsync(new byte[4096]);
+            });
+            var started = false;
+            var answer = await new V2pnControlLink(endpoint, () => started = true).CallAsync("status", new(), "cli");
+            await server;
+            Assert.Equal(V2pnControlAnswer.Failure(1, "failed", "The exchange with V2pn failed: V2pn closed the channel without an answer."), answer);
+            Assert.False(started);
+        }
+        finally
+        {
+            File.Delete(endpoint.SocketPath!);
+            Directory.Delete(folder, true);
+        }
     }
 
     /// <summary>Hands out its bytes a few at a time, as a channel may.</summary>

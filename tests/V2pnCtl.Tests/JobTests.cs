@@ -29,8 +29,8 @@ public sealed class V2pnFolder : IDisposable
     }
 
     /// <summary>Runs v2pnctl with --instance pointing here unless told otherwise.</summary>
-    public (int Code, string Out, string Error) Run(string args, string lang = "en", string? input = null,
-        bool instance = true, string? environmentInstance = null)
+    public (int Code, string Out, string Error) Run(string args, string? lang = "en", string? input = null,
+        bool instance = true, string? environmentInstance = null, string? locale = null)
     {
         var start = new ProcessStartInfo(Path.Combine(Built, "v2pnctl"))
         {
@@ -39,6 +39,8 @@ public sealed class V2pnFolder : IDisposable
         if (instance) { start.ArgumentList.Add("--instance"); start.ArgumentList.Add(Folder); }
         foreach (var arg in args.Split(' ', StringSplitOptions.RemoveEmptyEntries)) start.ArgumentList.Add(arg);
         start.Environment["V2PN_LANG"] = lang;
+        start.Environment["LANG"] = locale;
+        start.Environment["LC_ALL"] = start.Environment["LC_MESSAGES"] = null;
         start.Environment["V2PN_INSTANCE"] = environmentInstance;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
@@ -74,6 +76,7 @@ public class JobTests
         Assert.Equal(0, help.Code);
         Assert.StartsWith("v2pnctl: control V2pn from a terminal or an AI assistant.", help.Out);
         Assert.StartsWith("v2pnctl: управление V2pn", v2pn.Run("--help", lang: "ru").Out);
+        Assert.StartsWith("v2pnctl: управление V2pn", v2pn.Run("help", lang: null, locale: "ru_RU.UTF-8").Out);
         Assert.Matches(@"^v2pnctl \d+\.\d+", v2pn.Run("--version").Out);
         Assert.Equal((1, "", "--country needs a two-letter country code, such as DE.\n"), v2pn.Run("servers --country DEU"));
     }
