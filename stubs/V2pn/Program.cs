@@ -71,9 +71,7 @@ internal static class Program
             case "status":
                 return V2pnControlAnswer.Success(id, Status());
             case "servers":
-                var country = Text(args["country"]);
-                return V2pnControlAnswer.Success(id, new JsonArray(Servers()
-                    .Where(s => country is null || Text(s["country"]) == country)
+                return V2pnControlAnswer.Success(id, new JsonArray(Servers(Text(args["country"]))
                     .Select(s =>
                     {
                         var row = s.DeepClone().AsObject();
@@ -114,10 +112,8 @@ internal static class Program
                 break;
             case "use":
                 var wanted = Text(args["server"]);
-                var within = Text(args["country"]);
                 var server = V2pnControlJson.Bool(args["fastest"]) == true
-                    ? Servers().Where(s => within is null || Text(s["country"]) == within)
-                        .Where(s => V2pnControlJson.Long(s["delayMs"]) is not null)
+                    ? Servers(Text(args["country"])).Where(s => V2pnControlJson.Long(s["delayMs"]) is not null)
                         .MinBy(s => V2pnControlJson.Long(s["delayMs"]))
                     : Servers().FirstOrDefault(s => Text(s["id"]) == wanted
                         || string.Equals(Text(s["name"]), wanted, StringComparison.OrdinalIgnoreCase));
@@ -214,7 +210,9 @@ internal static class Program
             $"Last check: {Text(s_check?["state"]) ?? "none"}");
     }
 
-    private static IEnumerable<JsonObject> Servers() => (s_settings["servers"] as JsonArray ?? []).OfType<JsonObject>();
+    /// <summary>The servers in v2pn.json, of one country when one is given.</summary>
+    private static IEnumerable<JsonObject> Servers(string? country = null) =>
+        (s_settings["servers"] as JsonArray ?? []).OfType<JsonObject>().Where(s => country is null || Text(s["country"]) == country);
 
     private static JsonObject? Find(string? id) => Servers().FirstOrDefault(s => Text(s["id"]) == id);
 
