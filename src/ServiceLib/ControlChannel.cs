@@ -245,7 +245,7 @@ public static class V2pnControlJson
         if (value.TryGetValue<long>(out var l)) return l;
         if (value.TryGetValue<int>(out var i)) return i;
         // Only an integral number: 2.7 must not arrive as 2 and be read as protocol 2.
-        if (value.TryGetValue<double>(out var d) && d is >= long.MinValue and <= long.MaxValue && d == Math.Floor(d))
+        if (value.TryGetValue<double>(out var d) && d is >= long.MinValue and < long.MaxValue && d == Math.Floor(d))
             return checked((long)d);
         return value.TryGetValue<string>(out var s) && long.TryParse(s, out var p) ? p : null;
     }
@@ -283,7 +283,7 @@ public static class V2pnControlAddress
     /// </summary>
     public static string ResolveFolder(string? chosen, string selfFolder)
     {
-        if (chosen is { Length: > 0 } c)
+        if (chosen is { Length: > 0 } c && c.Trim().Trim('"').Length > 0)
         {
             // Surrounding spaces and quotes are removed, so a pasted "C:\V2pn\V2pn.exe" in quotes
             // is still accepted.

@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 namespace ServiceLib;
 
 // v2pnctl mcp. Speaks JSON-RPC 2.0 over standard input and output, one message per line.
-// Every tool is one request to V2rayN through the call this instance was given, so the program
+// Every tool is one request to V2pn through the call this instance was given, so the program
 // stays a client and the window stays the source of truth.
 
 public sealed class V2pnControlMcp
@@ -341,7 +341,7 @@ public sealed class V2pnControlMcp
         }
     }
 
-    // Turns a tool and its arguments into the one request V2rayN answers.
+    // Turns a tool and its arguments into the one request V2pn answers.
     public static (string Message, JsonObject Payload)? Request(string tool, JsonObject arguments, out string error)
     {
         // Set only on the null return paths; callers must read it only when the result is null.

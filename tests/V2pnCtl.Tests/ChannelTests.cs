@@ -17,6 +17,7 @@ public class ChannelTests
     [InlineData("not json", "failed", "V2pn's answer is not a JSON object.")]
     [InlineData("""{"v":2,"id":7,"ok":true}""", "version", "This v2pnctl speaks version 1 of the control channel and V2pn answered in version 2. Use the v2pnctl that came with this V2pn.")]
     [InlineData("""{"id":7,"ok":true}""", "version", "This v2pnctl speaks version 1 of the control channel and V2pn answered in version unknown. Use the v2pnctl that came with this V2pn.")]
+    [InlineData("""{"v":9223372036854775808,"id":7,"ok":true}""", "version", "This v2pnctl speaks version 1 of the control channel and V2pn answered in version unknown. Use the v2pnctl that came with this V2pn.")]
     [InlineData("""{"v":1,"id":7,"ok":false,"error":{"code":"busy","message":"Busy."}}""", "busy", "Busy.")]
     [InlineData("""{"v":"1","id":7,"ok":"true"}""", "failed", "V2pn gave no reason.")]
     public void AnswerParseRefusesWhatIsNotASuccess(string line, string code, string message)
@@ -75,6 +76,7 @@ public class ChannelTests
             File.WriteAllText(exe, "");
             Assert.Equal(folder, V2pnControlAddress.ResolveFolder(exe, "/"));
             Assert.Equal(folder, V2pnControlAddress.ResolveFolder("", folder));
+            Assert.Equal(folder, V2pnControlAddress.ResolveFolder(" \"\" ", folder));
         }
         finally { Directory.Delete(folder, true); }
     }
