@@ -95,12 +95,12 @@ public static class V2pnControlClient
                 await pipe.DisposeAsync();
                 return null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 await pipe.DisposeAsync();
                 // This disposes the pipe first, then rethrows with the original stack trace,
                 // including the ownership refusal above.
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
+                throw;
             }
         }
 
