@@ -145,7 +145,7 @@ public static class V2pnControlCli
         for (var i = 0; i < argv.Count; i++)
         {
             var a = argv[i];
-            var inline = (string?)null;
+            string? inline = null;
             // next() gives the "=value" part when the option was written as --name=value;
             // otherwise it takes the following argument and moves i past it, or returns null at
             // the end of argv.
