@@ -212,8 +212,8 @@ public static class V2pnControlCli
                         || seconds is < 5 or > 3600)
                     {
                         error = t.T(
-                            $"--confirm-within needs a number of seconds from {5} to {3600}.",
-                            $"После --confirm-within нужно число секунд от {5} до {3600}.");
+                            "--confirm-within needs a number of seconds from 5 to 3600.",
+                            "После --confirm-within нужно число секунд от 5 до 3600.");
                         return new("help", new(), instance, json);
                     }
                     confirmWithin = seconds;
