@@ -130,7 +130,7 @@ public static class V2pnControlCli
         """;
 
     /// On an error the command is "help", and the reason is in error.
-    public static V2pnCtlCommandLine? Parse(IReadOnlyList<string> argv, out string? error,
+    public static V2pnCtlCommandLine Parse(IReadOnlyList<string> argv, out string? error,
         V2pnControlText t = default)
     {
         // Option state is gathered across the whole argument list first, and the pairing rules are
