@@ -334,8 +334,7 @@ public sealed class V2pnControlMcp
                     return Error(id, -32602, "Unknown tool: " + name);
                 }
 
-                var toolResult = await CallToolAsync(name, arguments);
-                return Result(id, toolResult);
+                return Result(id, await CallToolAsync(name, arguments));
             default:
                 return Error(id, -32601, "Method not found: " + method);
         }
@@ -432,13 +431,13 @@ public sealed class V2pnControlMcp
                 return ("use", holds);
             case "v2pn_set_mode":
                 var mode = V2pnControlJson.String(arguments["mode"]);
-                if (mode is not ("proxy" or "vpn") || arguments["mode"] is not JsonNode modeNode)
+                if (mode is not ("proxy" or "vpn"))
                 {
                     error = "mode must be proxy or vpn.";
                     return null;
                 }
 
-                holds["mode"] = V2pnControlJson.String(modeNode);
+                holds["mode"] = mode;
                 return ("mode", holds);
             case "v2pn_set_route":
                 var route = V2pnControlJson.String(arguments["route"]);
