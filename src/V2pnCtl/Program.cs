@@ -66,9 +66,8 @@ internal static class Program
 
         if (line.Command == "mcp")
         {
-            // Every tool call goes through the same link, tagged "mcp" and given a default text
-            // value.
-            var server = new V2pnControlMcp((command, arguments) => link.CallAsync(command, arguments, "mcp", default(V2pnControlText)), Version);
+            // Every tool call goes through the same link, tagged "mcp" and in English.
+            var server = new V2pnControlMcp((command, arguments) => link.CallAsync(command, arguments, "mcp"), Version);
             using var input = new StreamReader(Console.OpenStandardInput(), utf8);
             // A bare line feed ends each written line instead of the platform's line ending.
             await using var output = new StreamWriter(Console.OpenStandardOutput(), utf8) { NewLine = "\n" };
